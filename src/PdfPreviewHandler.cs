@@ -6,8 +6,10 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Windows.Data.Pdf;
 using Windows.Storage.Streams;
+using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace RenneLia;
 
@@ -22,6 +24,13 @@ namespace RenneLia;
 public sealed class PdfPreviewHandler : IPreviewHandler, IInitializeWithStream, IObjectWithSite, IOleWindow, IPreviewHandlerVisuals
 {
     public const string Clsid = "8E2B1C9A-3D4E-4F5A-9B6C-7D8E9F0A1B2C";
+    private const string DisplayName = "PDF Preview Handler";
+    // Explorer finds a preview handler by the file's extension, under the IPreviewHandler IID.
+    private const string ShellExKey = @".pdf\ShellEx\{8895b1c6-b41f-4c1c-a562-0d564250836f}";
+    private const string BracedClsid = "{" + Clsid + "}";
+    private const string ClsidKey = @"CLSID\" + BracedClsid;
+    private const string PreviewHandlersKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\PreviewHandlers";
+    private const string PreviewHostAppId = "{6d2b5079-2f0b-48dd-ab7f-97cec514d30b}";
 
     private IStream? _stream;
     private nint _parent = IntPtr.Zero;
@@ -72,9 +81,9 @@ public sealed class PdfPreviewHandler : IPreviewHandler, IInitializeWithStream, 
     public void Unload()
     {
         if (_control is not null) { _control.Dispose(); _control = null; }
-        // The stream was handed over by the host in Initialize. It is released here and cleared,
-        // so a second Unload does nothing.
-        if (_stream is not null) { Marshal.ReleaseComObject(_stream); _stream = null; }
+        // The stream was handed over by the host in Initialize. A COM stream is released here, and
+        // either way it is cleared, so a second Unload does nothing.
+        if (_stream is not null) { if (Marshal.IsComObject(_stream)) Marshal.ReleaseComObject(_stream); _stream = null; }
     }
 
     public void SetFocus() => _control?.Focus();
@@ -95,6 +104,30 @@ public sealed class PdfPreviewHandler : IPreviewHandler, IInitializeWithStream, 
 
     public void SetFont(nint plf) { }
     public void SetTextColor(uint color) { }
+
+    [ComRegisterFunction]
+    public static void Register(Type type)
+    {
+        using (var key = Registry.ClassesRoot.CreateSubKey(ShellExKey)) key.SetValue(null, BracedClsid);
+        using (var key = Registry.ClassesRoot.CreateSubKey(ClsidKey))
+        {
+            key.SetValue("DisplayName", DisplayName);
+            key.SetValue("AppID", PreviewHostAppId);
+        }
+        using (var key = Registry.LocalMachine.CreateSubKey(PreviewHandlersKey)) key.SetValue(BracedClsid, DisplayName);
+    }
+
+    [ComUnregisterFunction]
+    public static void Unregister(Type type)
+    {
+        Registry.ClassesRoot.DeleteSubKey(ShellExKey, false);
+        using (var key = Registry.ClassesRoot.OpenSubKey(ClsidKey, true))
+        {
+            key?.DeleteValue("DisplayName", false);
+            key?.DeleteValue("AppID", false);
+        }
+        using (var key = Registry.LocalMachine.OpenSubKey(PreviewHandlersKey, true)) key?.DeleteValue(BracedClsid, false);
+    }
 
     private void Reparent()
     {
