@@ -187,7 +187,7 @@ internal sealed class PreviewControl : Panel
     private const int WS_CHILD = 0x40000000;
     private const uint MaxPreviewPages = 25; // full view capped
     private Label? _msg;
-    private readonly System.Collections.Generic.List<PictureBox> _pages = new();
+    private readonly List<PictureBox> _pages = new();
 
     public PreviewControl(Color back)
     {
