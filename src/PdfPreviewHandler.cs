@@ -68,7 +68,7 @@ public sealed class PdfPreviewHandler : IPreviewHandler, IInitializeWithStream, 
             _control = new PreviewControl(_back);
             _control.CreateControl();
             Reparent();
-            _control.LoadPdf(ReadAll(_stream!));
+            _control.LoadPdf(ReadAll(_stream));
         }
         catch (Exception ex)
         {
@@ -306,7 +306,7 @@ internal sealed class PreviewControl : Panel
             uint size = (uint)stream.Size;
             var reader = new DataReader(stream.GetInputStreamAt(0));
             reader.LoadAsync(size).AsTask().GetAwaiter().GetResult();
-            var bytes = new byte[(int)size];
+            var bytes = new byte[size];
             reader.ReadBytes(bytes);
             // The stream stays referenced by the Bitmap, since GDI+ needs the source stream for
             // the image's lifetime.
