@@ -65,6 +65,8 @@ public sealed class PdfPreviewHandler : IPreviewHandler, IInitializeWithStream, 
             // A fresh control is built on every preview with the last background colour received.
             // It is then reparented into the host window, because SetWindow may arrive before any
             // control exists.
+            // A control left by an earlier preview is disposed, so it doesn't linger in the host window.
+            _control?.Dispose();
             _control = new PreviewControl(_back);
             _control.CreateControl();
             Reparent();
